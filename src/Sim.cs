@@ -191,7 +191,6 @@ public class Sim : MonoBehaviour {
 		string script;
 		if (System.IO.File.Exists(path)) {
 			script = System.IO.File.ReadAllText(path);
-			opts.Add(newbot);
 		} else {
 			TextAsset file = Resources.Load("MoonSharp/Scripts/default.txt") as TextAsset;
 			script = file.text;
