@@ -93,7 +93,7 @@ public abstract class Scene : IDisposable {
 		Assert.Equal(expected.z, actual.z, 2);
 	}
 
-	public void Dispose() {
+	public virtual void Dispose() {
 		if (sim != null && sim.debugFileStream != null)
 			sim.debugFileStream.Close();
 		Directory.SetCurrentDirectory(home);
