@@ -123,7 +123,7 @@ public class Player : SynchronizationContext {
 	/// One frame: the answers that came in, then Start, Update, OnAnimatorIK and LateUpdate. While
 	/// an answer is still to come, frames take their real time.
 	/// </summary>
-	public void Frame() {
+	private void Frame() {
 		if (pending > 0)
 			Thread.Sleep((int)(FRAME*1000));
 		Action answer;
@@ -168,7 +168,7 @@ public class Player : SynchronizationContext {
 	/// <summary>
 	/// Runs frames for the given seconds, or until the game quits.
 	/// </summary>
-	public void Wait(float seconds) {
+	private void Wait(float seconds) {
 		for (int f=(int)Math.Round(seconds/FRAME); f>0 && !Application.quitRequested; f--)
 			Frame();
 	}

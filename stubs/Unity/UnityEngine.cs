@@ -97,17 +97,24 @@ namespace UnityEngine {
 		/// </summary>
 		public static Quaternion LookRotation(Vector3 forward, Vector3 upwards) {
 			forward.Normalize();
-			Quaternion q = Euler(new Vector3(-degrees(Math.Asin(forward.y)), degrees(Math.Atan2(forward.x, forward.z)), 0f));
+			Quaternion q = Euler(facing(forward));
 			float roll = degrees(Math.Atan2(-Vector3.Dot(upwards, q*Vector3.right), Vector3.Dot(upwards, q*Vector3.up)));
 			return q * Euler(new Vector3(0f, 0f, roll));
 		}
 
 		public Vector3 eulerAngles {
 			get {
-				Vector3 f = this*Vector3.forward;
-				Vector3 e = new Vector3(-degrees(Math.Asin(Math.Max(-1f, Math.Min(1f, f.y)))), degrees(Math.Atan2(f.x, f.z)), degrees(Math.Atan2((this*Vector3.right).y, (this*Vector3.up).y)));
+				Vector3 e = facing(this*Vector3.forward);
+				e.z = degrees(Math.Atan2((this*Vector3.right).y, (this*Vector3.up).y));
 				return new Vector3((e.x+360f) % 360f, (e.y+360f) % 360f, (e.z+360f) % 360f);
 			}
+		}
+
+		/// <summary>
+		/// The pitch and yaw that turn forward to the unit direction f.
+		/// </summary>
+		private static Vector3 facing(Vector3 f) {
+			return new Vector3(-degrees(Math.Asin(Math.Max(-1f, Math.Min(1f, f.y)))), degrees(Math.Atan2(f.x, f.z)), 0f);
 		}
 
 		private static float degrees(double radians) {
