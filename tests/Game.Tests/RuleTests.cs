@@ -103,8 +103,14 @@ public class RuleTests : Scene {
 	}
 
 	[Fact]
-	public void GunAndHeadTurnAtTheirSpeedWithinTheirLimits() {
+	public void BodyGunAndHeadTurnAtTheirSpeedWithinTheirLimits() {
 		Bot bot = sim.bots[0];
+		bot.dir = 0f;
+		bot.x_dir(3*PI/2);
+		steps(bot, 0.5f);
+		Assert.Equal(315f, bot.obj.transform.eulerAngles.y, 1);
+		steps(bot, 0.6f);
+		Assert.Equal(3*PI/2, bot.x_getDir());
 		bot.x_gunDir(2f);
 		bot.x_headDir(-2f);
 		steps(bot, 0.2f);
@@ -187,19 +193,40 @@ public class RuleTests : Scene {
 
 	[Fact]
 	public void PowerupsFallAndAreTakenByTheBotUnderThem() {
+		// One powerup of each kind, energy, armour, bullets and medikit, over a bot.
+		for (int k=0; k<4; k++)
+			sim.bots[k].pos.Set(sim.powerups[4*k].pos.x, 0f, sim.powerups[4*k].pos.z);
 		Powerup armour = sim.powerups[4];
-		Bot bot = sim.bots[0];
 		Assert.Equal(Thing.Kind.PW_ARMOR, armour.kind);
-		bot.pos.Set(armour.pos.x, 0f, armour.pos.z);
+		sim.bots[0].energy = 10f;
+		sim.bots[2].gunload = 10;
+		sim.bots[3].health = 10f;
 		run("wait 10");
 		Assert.Equal(30f, armour.pos.y, 1);
 		Assert.Equal(30f, armour.obj.transform.position.y, 1);
-		Assert.Equal(0f, bot.armor);
+		Assert.Equal(0f, sim.bots[1].armor);
 		run("wait 15");
-		Assert.Equal(100f, bot.armor);
-		Assert.Equal((int)Thing.Kind.PW_ARMOR, bot.x_getTouch());
+		Assert.Equal(100f, sim.bots[0].energy);
+		Assert.Equal(100f, sim.bots[1].armor);
+		Assert.Equal(35, sim.bots[2].gunload);
+		Assert.InRange(sim.bots[3].health, 95f, 100f);
+		Assert.Equal((int)Thing.Kind.PW_ARMOR, sim.bots[1].x_getTouch());
 		Assert.InRange(armour.pos.y, 48f, Powerup.MAX_HEIGHT);
 		Assert.True(armour.plasma.activeSelf);
+	}
+
+	[Fact]
+	public void AShotHitsTheBotOnItsLineAndTheGunCoolsDown() {
+		Bot me = sim.bots[0], enemy = sim.bots[8];
+		place(me, -40f, 15f, enemy, -30f, 15f);
+		Assert.True(me.x_shoot());
+		run("wait 1");
+		Assert.Equal(49, me.gunload);
+		Assert.Equal(50f, enemy.health);
+		Assert.Equal((int)Thing.Kind.BULLET, enemy.x_getTouch());
+		Assert.False(me.x_shoot());
+		run("wait 1.1");
+		Assert.True(me.x_shoot());
 	}
 
 	[Fact]
