@@ -181,7 +181,7 @@ public class Player : SynchronizationContext {
 		switch (w[0]) {
 		case "click":
 			if (go == null || !go.activeInHierarchy || go.GetComponent<Button>() == null)
-				output.WriteLine(w[1] + " is not on screen");
+				output.WriteLine(args + " is not on screen");
 			else
 				guard(() => go.GetComponent<Button>().onClick.Invoke());
 			return;
