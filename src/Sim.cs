@@ -375,7 +375,7 @@ public class Sim : MonoBehaviour {
 
 		content.Add (new StreamContent(ms, "application/octet-stream"), "file", fname);
 
-		client.Post (new System.Uri ("http://www.botrepo.example/gt2/uploads2.php"), content, HttpCompletionOption.AllResponseContent, (r) => {
+		client.Post (new System.Uri ("https://www.botrepo.example/gt2/uploads2.php"), content, HttpCompletionOption.AllResponseContent, (r) => {
 			string content1 = System.Text.Encoding.UTF8.GetString (r.Data);
 			string now = '('+formatHour(System.DateTime.Now) + ") ";
 			uploadStatus.GetComponent<Text>().text = now + content1;

@@ -1,7 +1,7 @@
 // Plain stand-in for the CI.HttpClient asset: the calls the game makes, sent for real with
-// System.Net.Http (which honours http_proxy). The whole answer is read, whatever its status, and
-// handed to the callback on the caller's thread, through the SynchronizationContext the caller had
-// (the player pumps one each frame); a request that fails throws there instead.
+// System.Net.Http (which honours http_proxy and https_proxy). The whole answer is read, whatever
+// its status, and handed to the callback on the caller's thread, through the SynchronizationContext
+// the caller had (the player pumps one each frame); a request that fails throws there instead.
 using System;
 using System.IO;
 using System.Net.Http.Headers;

@@ -1,22 +1,29 @@
 using System.IO;
 using System.Linq;
 using System.Net;
+using System.Security.Cryptography.X509Certificates;
 using Microsoft.AspNetCore.Builder;
 using Xunit;
 
 /// <summary>
 /// Upload and Load repo against the repository stand-in, started on a free loopback port with a
-/// folder of its own.
+/// folder of its own; its certificate is trusted while the test runs.
 /// </summary>
 public class RepoTests : Scene {
 	WebApplication repo;
 	string bots = Directory.CreateTempSubdirectory().FullName;
+	X509Store trusted = new X509Store(StoreName.Root, StoreLocation.CurrentUser);
+	X509Certificate2 certificate;
 
 	public RepoTests() {
-		repo = BotRepo.Create(new string[] {"--urls", "http://127.0.0.1:0", "--bots", bots, "--Logging:LogLevel:Default", "Warning"});
+		repo = BotRepo.Create(new string[] {"--urls", "http://127.0.0.1:0;https://127.0.0.1:0", "--bots", bots, "--Logging:LogLevel:Default", "Warning"});
 		repo.StartAsync().Wait();
-		// The same setting as starting the player with http_proxy=URL.
-		System.Net.Http.HttpClient.DefaultProxy = new WebProxy(repo.Urls.First());
+		// The same settings as starting the player with http_proxy=URL, https_proxy=URL and
+		// SSL_CERT_FILE=BOTS/botrepo.crt.
+		System.Net.Http.HttpClient.DefaultProxy = new WebProxy(repo.Urls.First(url => url.StartsWith("http:")));
+		certificate = X509Certificate2.CreateFromPem(File.ReadAllText(Path.Combine(bots, "botrepo.crt")));
+		trusted.Open(OpenFlags.ReadWrite);
+		trusted.Add(certificate);
 	}
 
 	void upload(string user, string bot) {
@@ -49,11 +56,13 @@ public class RepoTests : Scene {
 		start("idle", IDLE);
 		run("click uploadButton", "type passField pw", "click doUpload", "wait 5");
 		Assert.Matches(@"^\(\d\d:\d\d\) Refused", text("uploadStatus"));
-		Assert.Empty(Directory.GetFiles(bots));
+		Assert.Equal(new string[] {Path.Combine(bots, "botrepo.crt")}, Directory.GetFiles(bots));
 	}
 
 	public override void Dispose() {
 		repo.StopAsync().Wait();
+		trusted.Remove(certificate);
+		trusted.Close();
 		Directory.Delete(bots, true);
 		base.Dispose();
 	}
