@@ -546,7 +546,7 @@ public class Sim : MonoBehaviour {
 			random = (uint)uint.Parse(seed);
 		} catch (Exception e) {
 			random = (uint)((UnityEngine.Random.value)*4294967296f);
-			seedField.GetComponent<InputField>().text = (-random).ToString();
+			seedField.GetComponent<InputField>().text = random.ToString();
 		}
 		mtRandom = new MTRandom (random);
 		

@@ -64,7 +64,7 @@ public class PlayerTests : Scene {
 		start();
 		play("no seed", "$default", "$default", "$default", "$default");
 		Assert.NotEqual("no seed", text("seedField"));
-		long.Parse(text("seedField"));
+		uint.Parse(text("seedField"));
 		Assert.True(shown("hudGame") && shown("GAZ"));
 		Assert.False(shown("hudMenu"));
 		Assert.Equal("<color=red>$default</color>", text("red_name"));
