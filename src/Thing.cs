@@ -31,7 +31,7 @@ public class Thing {
 	}
 	public bool collision12(Thing t2) {
 		float d = size+t2.size;
-		return (t2.pos.x-pos.x)<d && Mathf.Abs(t2.pos.z-pos.z)<d;
+		return Mathf.Abs(t2.pos.x-pos.x)<d && Mathf.Abs(t2.pos.z-pos.z)<d;
 	}
 	/// <summary>
 	/// Square footprints overlap when the centres differ by less than the sum of the sizes on both

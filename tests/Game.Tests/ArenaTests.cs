@@ -43,6 +43,7 @@ public class ThingTests {
 		Assert.True(a.collision(new Thing(null, -0.7f, 0f, 0.7f, 0.4f)));
 		Assert.False(a.collision(new Thing(null, -0.8f, 0f, 0f, 0.4f)));
 		Assert.False(a.collision(new Thing(null, 0f, 0f, 0.9f, 0.4f)));
+		Assert.False(a.collision12(new Thing(null, -5f, 0f, 0f, 0.4f)));
 	}
 }
 
