@@ -113,13 +113,13 @@ public class Powerup : Thing {
 	public void simulate(float dt) {
 		if (pos.y > MIN_HEIGHT) {
 			pos.y -= DOWN_SPEED*dt;
-			obj.transform.position = pos;
-			// Clamped so the drop lands exactly at MIN_HEIGHT; for example, falling from 50 at 2
-			// per second takes about 24.5 s.
-			if (pos.y < MIN_HEIGHT) {
-				plasma.SetActive(false);
-				pos.y = MIN_HEIGHT;
-			}
 		}
+		// Clamped so the drop lands exactly at MIN_HEIGHT; for example, falling from 50 at 2
+		// per second takes about 24.5 s. A drop placed at or below it is landed at once.
+		if (pos.y <= MIN_HEIGHT) {
+			plasma.SetActive(false);
+			pos.y = MIN_HEIGHT;
+		}
+		obj.transform.position = pos;
 	}
 }

@@ -213,6 +213,10 @@ public class RuleTests : Scene {
 		Assert.Equal((int)Thing.Kind.PW_ARMOR, sim.bots[1].x_getTouch());
 		Assert.InRange(armour.pos.y, 48f, Powerup.MAX_HEIGHT);
 		Assert.True(armour.plasma.activeSelf);
+		// A drop placed on the ground is shown there.
+		Powerup landed = new Powerup(sim, Thing.Kind.PW_ENERGY, 10f, Powerup.MIN_HEIGHT, 20f);
+		landed.simulate(DT);
+		Assert.Equal(landed.pos, landed.obj.transform.position);
 	}
 
 	[Fact]
