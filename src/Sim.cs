@@ -268,8 +268,11 @@ public class Sim : MonoBehaviour {
 				string n = fileEntries [i];
 				int start = 8; // length of PATH plus separator
 				int end = n.LastIndexOf('.');
-				n = n.Substring (start, end-start);
-				opts.Add (n);
+				string ext = n.Substring(end+1);
+				if (ext.CompareTo(EXT) == 0) {
+					n = n.Substring (start, end-start);
+					opts.Add (n);
+				}
 			}
 			team1dd.AddOptions(opts);
 			team2dd.AddOptions(opts);
@@ -308,9 +311,9 @@ public class Sim : MonoBehaviour {
 				
 				client.GetByteArray(new System.Uri("http://www.botrepo.example/gt2/bots/"+name+'.'+EXT), HttpCompletionOption.AllResponseContent, (r) => {
 					byte[] d = r.Data;
-					System.IO.FileStream f = new System.IO.FileStream(filePath, System.IO.FileMode.Create);
-					f.Write(d, 0, d.Length);
-					f.Close();
+					using (System.IO.FileStream f = new System.IO.FileStream(filePath, System.IO.FileMode.Create)) {
+						f.Write(d, 0, d.Length);
+					}
 					loadRepoCount++;
 					string now = '('+formatHour(System.DateTime.Now) + ") ";
 					loadRepoStatus.GetComponent<Text>().text = now + " Loaded " + loadRepoCount + " files";
@@ -889,7 +892,7 @@ public class Sim : MonoBehaviour {
 				for (int i=0;i<BOTS;i++) {
 					Bot bot = bots[i];
 					Animator animator = bot.obj.GetComponent<Animator>();
-					animator.speed = 1;
+					animator.speed = (freezeTime) ? 0 : timeScale;
 				}
 			} else {
 				if (gamePlaying) {
