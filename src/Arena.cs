@@ -155,7 +155,7 @@ public class Arena {
 		}
 		// Same scheme as above, with the roles of x and z swapped.
 		if(dZ==0) {
-			r = dZ>0 ? SIZE-pos.x : pos.x+SIZE;
+			r = dX>0 ? SIZE-pos.x : pos.x+SIZE;
 			if(pos.z>-BLOCK_SIZE && pos.z<BLOCK_SIZE) {
 				k = -BLOCK_SIZE-pos.x;
 				if(k>0 && k<r)

@@ -795,9 +795,8 @@ public class Bot : Thing {
 					vel = Bot.SPEED_SPRINT; // SPRINT
 				}
 			} else {
-				// From sprint the step down to run also requires MIN_ENERGY; below it the bot
-				// keeps sprinting until energy reaches 0.
-				if (energy >= Bot.MIN_ENERGY) {
+				// From sprint the only step is down to run, whatever the energy.
+				if (cmd_vel < vel) {
 					setTrigger("run");
 					vel = Bot.SPEED_RUN;
 				}
