@@ -19,6 +19,7 @@ using System.Text;
 using System.Threading.Tasks;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Connections;
+using Microsoft.AspNetCore.Connections.Features;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Http;
 
@@ -79,13 +80,18 @@ public class BotRepo {
 		PipeReader input = connection.Transport.Input;
 		ReadResult read;
 		string head;
-		while (true) {
-			read = await input.ReadAsync();
-			head = Encoding.ASCII.GetString(read.Buffer.ToArray());
-			if (read.IsCompleted || head.Contains("\r\n\r\n") || (head.Length >= 8 && !head.StartsWith("CONNECT ")))
-				break;
-			input.AdvanceTo(read.Buffer.Start, read.Buffer.End);
+		// A connection that has sent nothing when the server stops is let go at once.
+		using (connection.Features.Get<IConnectionLifetimeNotificationFeature>().ConnectionClosedRequested.Register(input.CancelPendingRead)) {
+			while (true) {
+				read = await input.ReadAsync();
+				head = Encoding.ASCII.GetString(read.Buffer.ToArray());
+				if (read.IsCanceled || read.IsCompleted || head.Contains("\r\n\r\n") || (head.Length >= 8 && !head.StartsWith("CONNECT ")))
+					break;
+				input.AdvanceTo(read.Buffer.Start, read.Buffer.End);
+			}
 		}
+		if (read.IsCanceled)
+			return;
 		if (!head.StartsWith("CONNECT ") || !head.Contains("\r\n\r\n")) {
 			input.AdvanceTo(read.Buffer.Start);
 			await next(connection);
