@@ -47,11 +47,11 @@ public class BotRepo {
 
 		// The form holds user, pwd and file, sent as _MyBots/NAME.lua; NAME.user keeps the user.
 		app.MapPost("/gt2/uploads2.php", async (HttpRequest request) => {
+			if (!request.IsHttps)
+				return "Refused: a password is taken over https only";
 			IFormCollection form = await request.ReadFormAsync();
 			string user = form["user"], pwd = form["pwd"];
 			IFormFile file = form.Files["file"];
-			if (!request.IsHttps)
-				return "Refused: a password is taken over https only";
 			if (string.IsNullOrEmpty(user) || string.IsNullOrEmpty(pwd) || file == null)
 				return "Refused: a user, a password and a bot are needed";
 			string name = Path.GetFileNameWithoutExtension(file.FileName);
