@@ -341,7 +341,7 @@ public class Bot : Thing {
 
 				// Atan2(dx, dy) measures angles from +z toward +x, matching the Sin/Cos use for
 				// movement.
-				float ang = (float)Mathf.Atan2(dx, dy);
+				float ang = Mathf.Atan2(dx, dy);
 
 				float dif = Mathf.Abs(ang - dirR);
 				// Folds the difference into 0..pi; for example 350 degrees becomes 10 degrees.
@@ -622,8 +622,8 @@ public class Bot : Thing {
 			setTrigger("rot_right"); // gambiarra
 		else
 			setTrigger("stop");
-		cmd_vel = (float)SPEED_STOP;
-		vel = (float)SPEED_STOP;
+		cmd_vel = SPEED_STOP;
+		vel = SPEED_STOP;
 	}
 
 	/// <summary>

@@ -24,7 +24,7 @@ public class Powerup : Thing {
 
 		kind = _kind;
 
-		plasma = (GameObject)GameObject.Instantiate(sim.PLASMA);
+		plasma = GameObject.Instantiate(sim.PLASMA);
 
 		active = true;
 
@@ -32,25 +32,25 @@ public class Powerup : Thing {
 
 		switch (kind) {
 		case Thing.Kind.PW_ENERGY:
-			obj = (GameObject)GameObject.Instantiate(sim.PW_ENERGY);
+			obj = GameObject.Instantiate(sim.PW_ENERGY);
 			obj.SetActive(true);
 			amount = AMOUNT_ENERGY;
 			break;
 
 		case Thing.Kind.PW_ARMOR:
-			obj = (GameObject)GameObject.Instantiate(sim.PW_ARMOR);
+			obj = GameObject.Instantiate(sim.PW_ARMOR);
 			obj.SetActive(true);
 			amount = AMOUNT_ARMOR;
 			break;
 
 		case Thing.Kind.PW_BULLETS:
-			obj = (GameObject)GameObject.Instantiate(sim.PW_BULLETS);
+			obj = GameObject.Instantiate(sim.PW_BULLETS);
 			obj.SetActive(true);
 			amount = AMOUNT_BULLETS;
 			break;
 
 		case Thing.Kind.PW_MEDIKIT:
-			obj = (GameObject)GameObject.Instantiate(sim.PW_MEDIKIT);
+			obj = GameObject.Instantiate(sim.PW_MEDIKIT);
 			obj.SetActive(true);
 			amount = AMOUNT_MEDIKIT;
 			break;
@@ -64,31 +64,31 @@ public class Powerup : Thing {
 
 		kind = _kind;
 
-		plasma = (GameObject)GameObject.Instantiate(sim.PLASMA);
+		plasma = GameObject.Instantiate(sim.PLASMA);
 
 		active = true;
 
 		switch (kind) {
 		case Thing.Kind.PW_ENERGY:
-			obj = (GameObject)GameObject.Instantiate(sim.PW_ENERGY);
+			obj = GameObject.Instantiate(sim.PW_ENERGY);
 			obj.SetActive(true);
 			amount = AMOUNT_ENERGY;
 			break;
 
 		case Thing.Kind.PW_ARMOR:
-			obj = (GameObject)GameObject.Instantiate(sim.PW_ARMOR);
+			obj = GameObject.Instantiate(sim.PW_ARMOR);
 			obj.SetActive(true);
 			amount = AMOUNT_ARMOR;
 			break;
 
 		case Thing.Kind.PW_BULLETS:
-			obj = (GameObject)GameObject.Instantiate(sim.PW_BULLETS);
+			obj = GameObject.Instantiate(sim.PW_BULLETS);
 			obj.SetActive(true);
 			amount = AMOUNT_BULLETS;
 			break;
 
 		case Thing.Kind.PW_MEDIKIT:
-			obj = (GameObject)GameObject.Instantiate(sim.PW_MEDIKIT);
+			obj = GameObject.Instantiate(sim.PW_MEDIKIT);
 			obj.SetActive(true);
 			amount = AMOUNT_MEDIKIT;
 			break;

@@ -546,7 +546,7 @@ public class Sim : MonoBehaviour {
 		string seed = seedField.GetComponent<InputField>().text;
 		uint random;
 		try {
-			random = (uint)uint.Parse(seed);
+			random = uint.Parse(seed);
 		} catch (Exception e) {
 			random = (uint)((UnityEngine.Random.value)*4294967296f);
 			seedField.GetComponent<InputField>().text = random.ToString();
