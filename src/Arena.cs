@@ -1,6 +1,4 @@
 using UnityEngine;
-using ByteArray = System.Collections.Generic.List<byte>;
-
 
 /// <summary>
 /// Arena walls sit at plus and minus SIZE on x and z, and every fixed block is an axis-aligned box

@@ -285,7 +285,7 @@ public class Sim : MonoBehaviour {
 		loadRepoCount = 0;
 
 		if (!System.IO.Directory.Exists(OTHERPATH)) {
-			System.IO.DirectoryInfo di = System.IO.Directory.CreateDirectory (OTHERPATH);
+			System.IO.Directory.CreateDirectory (OTHERPATH);
 		}
 
 		Action<HttpResponseMessage<string>> action = (response) => {
@@ -417,7 +417,7 @@ public class Sim : MonoBehaviour {
 		textAreaChanged = false;
 
 		if (!System.IO.Directory.Exists(PATH)) {
-			System.IO.DirectoryInfo di = System.IO.Directory.CreateDirectory (PATH);
+			System.IO.Directory.CreateDirectory (PATH);
 		}
 
 		string newbot = fileName.GetComponent<InputField>().text;
@@ -547,7 +547,7 @@ public class Sim : MonoBehaviour {
 		uint random;
 		try {
 			random = uint.Parse(seed);
-		} catch (Exception e) {
+		} catch (Exception) {
 			random = (uint)((UnityEngine.Random.value)*4294967296f);
 			seedField.GetComponent<InputField>().text = random.ToString();
 		}

@@ -1,6 +1,4 @@
 using UnityEngine;
-using ByteArray = System.Collections.Generic.List<byte>;
-
 
 public class Thing {
 	public Kind kind;
