@@ -21,7 +21,7 @@ public class Bullet : Thing {
 	public GameObject impact;
 	public GameObject hit;
 
-	public float vel = 30f;
+	public float vel = SPEED;
 	public float dir;
 
 	Color laser_red = new Color(1f, 0f, 0f);

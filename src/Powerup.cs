@@ -100,7 +100,7 @@ public class Powerup : Thing {
 		
 		// The free-spot search is done at ground height; only afterwards is the drop raised to
 		// fall.
-		pos.y = 1f;
+		pos.y = MIN_HEIGHT;
 		// Repeats until a spot is free, so an arena with no free space would loop forever.
 		do {
 			pos.x = sim.mtRandom.NextFloat() * sim.arena.SIZE;

@@ -176,7 +176,7 @@ public class Sim : MonoBehaviour {
 			string[] fileEntries = System.IO.Directory.GetFiles(PATH);
 			for (int i = 0; i < fileEntries.Length; i++) {
 				string n = fileEntries [i];
-				int start = 8; // length of PATH plus separator
+				int start = PATH.Length + 1; // plus the separator
 				int end = n.LastIndexOf('.');
 				string ext = n.Substring(end+1);
 				if (ext.CompareTo(EXT) == 0) {
@@ -266,7 +266,7 @@ public class Sim : MonoBehaviour {
 			System.Collections.Generic.List<string> opts = new System.Collections.Generic.List<string>();
 			for (int i = 0; i < fileEntries.Length; i++) {
 				string n = fileEntries [i];
-				int start = 8; // length of PATH plus separator
+				int start = PATH.Length + 1; // plus the separator
 				int end = n.LastIndexOf('.');
 				string ext = n.Substring(end+1);
 				if (ext.CompareTo(EXT) == 0) {
@@ -955,7 +955,7 @@ public class Sim : MonoBehaviour {
 				_energy[i] = _health[i] = _armor[i] = _shots[i] = 0;
 			}
 
-			for (int i=0;i<TEAMS*MATES;i++) {
+			for (int i=0;i<BOTS;i++) {
 				Bot bot = bots[i];
 				if (!bot.active)
 					continue;
