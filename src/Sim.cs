@@ -379,9 +379,9 @@ public class Sim : MonoBehaviour {
 		content.Add (new StreamContent(ms, "application/octet-stream"), "file", fname);
 
 		client.Post (new System.Uri ("https://www.botrepo.example/gt2/uploads2.php"), content, HttpCompletionOption.AllResponseContent, (r) => {
-			string content1 = System.Text.Encoding.UTF8.GetString (r.Data);
+			string answer = System.Text.Encoding.UTF8.GetString (r.Data);
 			string now = '('+formatHour(System.DateTime.Now) + ") ";
-			uploadStatus.GetComponent<Text>().text = now + content1;
+			uploadStatus.GetComponent<Text>().text = now + answer;
 		});
 	}
 
@@ -585,7 +585,7 @@ public class Sim : MonoBehaviour {
 		for (int j=0;j<MATES;j++) {
 			float x2 = x + radius * Mathf.Sin (j*2*Mathf.PI/MATES);
 			float z2 = z + radius * Mathf.Cos (j*2*Mathf.PI/MATES);
-			float dir = 0;
+			float y2 = 0;
 			string script = string.Empty;
 
 			string name = names [team];
@@ -610,9 +610,9 @@ public class Sim : MonoBehaviour {
 			}
 			
 			if (initialized) {
-				bots[team*MATES+j].init(name, script, x2, dir, z2, 2*Mathf.PI*mtRandom.NextFloat());
+				bots[team*MATES+j].init(name, script, x2, y2, z2, 2*Mathf.PI*mtRandom.NextFloat());
 			} else {
-				Bot bot = bots [team*MATES + j] = new Bot (this, name, script, team, j, x2, dir, z2, 2*Mathf.PI*mtRandom.NextFloat(), Instantiate(RED), Instantiate(MUZZLE));
+				Bot bot = bots [team*MATES + j] = new Bot (this, name, script, team, j, x2, y2, z2, 2*Mathf.PI*mtRandom.NextFloat(), Instantiate(RED), Instantiate(MUZZLE));
 				things[cnt++] = bot;
 			}
 		}
@@ -624,7 +624,7 @@ public class Sim : MonoBehaviour {
 		for (int j=0;j<MATES;j++) {
 			float x2 = x + radius * Mathf.Sin (j*2*Mathf.PI/MATES);
 			float z2 = z + radius * Mathf.Cos (j*2*Mathf.PI/MATES);
-			float dir = 0;
+			float y2 = 0;
 			string script = string.Empty;
 			
 			string name = names [team];
@@ -649,9 +649,9 @@ public class Sim : MonoBehaviour {
 			}
 			
 			if (initialized) {
-				bots[team*MATES+j].init(name, script, x2, dir, z2, 2*Mathf.PI*mtRandom.NextFloat());
+				bots[team*MATES+j].init(name, script, x2, y2, z2, 2*Mathf.PI*mtRandom.NextFloat());
 			} else {
-				Bot bot = bots [team*MATES + j] = new Bot (this, name, script, team, j, x2, dir, z2, 2*Mathf.PI*mtRandom.NextFloat(), Instantiate(GOLD), Instantiate(MUZZLE));
+				Bot bot = bots [team*MATES + j] = new Bot (this, name, script, team, j, x2, y2, z2, 2*Mathf.PI*mtRandom.NextFloat(), Instantiate(GOLD), Instantiate(MUZZLE));
 				things[cnt++] = bot;
 			}
 		}
@@ -664,7 +664,7 @@ public class Sim : MonoBehaviour {
 		for (int j=0;j<MATES;j++) {
 			float x2 = x + radius * Mathf.Sin (j*2*Mathf.PI/MATES);
 			float z2 = z + radius * Mathf.Cos (j*2*Mathf.PI/MATES);
-			float dir = 0;
+			float y2 = 0;
 			string script = string.Empty;
 			
 			string name = names [team];
@@ -689,9 +689,9 @@ public class Sim : MonoBehaviour {
 			}
 			
 			if (initialized) {
-				bots[team*MATES+j].init(name, script, x2, dir, z2, 2*Mathf.PI*mtRandom.NextFloat());
+				bots[team*MATES+j].init(name, script, x2, y2, z2, 2*Mathf.PI*mtRandom.NextFloat());
 			} else {
-				Bot bot = bots [team*MATES + j] = new Bot (this, name, script, team, j, x2, dir, z2, 2*Mathf.PI*mtRandom.NextFloat(), Instantiate(ORANGE), Instantiate(MUZZLE));
+				Bot bot = bots [team*MATES + j] = new Bot (this, name, script, team, j, x2, y2, z2, 2*Mathf.PI*mtRandom.NextFloat(), Instantiate(ORANGE), Instantiate(MUZZLE));
 				things[cnt++] = bot;
 			}
 		}
@@ -703,7 +703,7 @@ public class Sim : MonoBehaviour {
 		for (int j=0;j<MATES;j++) {
 			float x2 = x + radius * Mathf.Sin (j*2*Mathf.PI/MATES);
 			float z2 = z + radius * Mathf.Cos (j*2*Mathf.PI/MATES);
-			float dir = 0;
+			float y2 = 0;
 			string script = string.Empty;
 			
 			string name = names [team];
@@ -728,9 +728,9 @@ public class Sim : MonoBehaviour {
 			}
 			
 			if (initialized) {
-				bots[team*MATES+j].init(name, script, x2, dir, z2, 2*Mathf.PI*mtRandom.NextFloat());
+				bots[team*MATES+j].init(name, script, x2, y2, z2, 2*Mathf.PI*mtRandom.NextFloat());
 			} else {
-				Bot bot = bots [team*MATES + j] = new Bot (this, name, script, team, j, x2, dir, z2, 2*Mathf.PI*mtRandom.NextFloat(), Instantiate(CYAN), Instantiate(MUZZLE));
+				Bot bot = bots [team*MATES + j] = new Bot (this, name, script, team, j, x2, y2, z2, 2*Mathf.PI*mtRandom.NextFloat(), Instantiate(CYAN), Instantiate(MUZZLE));
 				things[cnt++] = bot;
 			}
 		}
@@ -777,8 +777,8 @@ public class Sim : MonoBehaviour {
 					finalResult.SetActive(false);
 					hudMenu.SetActive(true);
 					hudGame.SetActive(false);
-					Text txtt = playButton.transform.Find("Text").GetComponent<Text>();
-					txtt.text = "<b>PLAY</b>";
+					Text txt = playButton.transform.Find("Text").GetComponent<Text>();
+					txt.text = "<b>PLAY</b>";
 
 					result = -2;
 				}
