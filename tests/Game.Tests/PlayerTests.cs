@@ -5,7 +5,7 @@ using UnityEngine;
 using Xunit;
 
 /// <summary>
-/// The player's jobs, driven as the player drives them.
+/// What a player does in the game, driven as the player drives it.
 /// </summary>
 public class PlayerTests : Scene {
 

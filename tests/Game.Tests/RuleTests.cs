@@ -3,7 +3,7 @@ using UnityEngine;
 using Xunit;
 
 /// <summary>
-/// The rules the jobs rest on, checked on the objects of a running match of idle bots.
+/// The game's rules, checked on the objects of a running match of idle bots.
 /// </summary>
 public class RuleTests : Scene {
 	static float PI = (float)Math.PI;
