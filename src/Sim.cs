@@ -503,8 +503,7 @@ public class Sim : MonoBehaviour {
 		newbot.Close ();
 		ms.Seek (0, System.IO.SeekOrigin.Begin);
 		System.IO.StreamReader reader = new System.IO.StreamReader (ms);
-		string str = reader.ReadToEnd ();
-		return str;
+		return reader.ReadToEnd ();
 	}
 
 	void startGame() {
